@@ -32,7 +32,8 @@ namespace PwdMailerService
             eventlog.Log = strpLogFileName;
 
             // set the overflow policy to overwrite old entries as needed
-            eventlog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 2);
+            // Mono's event log does not support overflow policies and throws here.
+            try { eventlog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 2); } catch (NotSupportedException) { }
         }
         /// <summary>
         /// Writes logs/exceptions whwere messages are strings

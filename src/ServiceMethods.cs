@@ -217,7 +217,7 @@ namespace PwdMailerService
         /// <param name="strPrintMode"></param>
         /// <param name="strSmsMode"></param>
         /// <param name="strEmailMode"></param>
-        public void GeneratePtnAndNotify(string strTransactionId, string strUserId, string strPrintMode, string strSmsMode, string strEmailMode, int iOperationId, bool bImmediatePrint, char chrCreatePTN, bool bGenerateLocalPTN)
+        public void GeneratePtnAndNotify(string strTransactionId, string strUserId, string strPrintMode, string strSmsMode, string strEmailMode, int iOperationId, bool bImmediatePrint, char chrCreatePTN, bool bGenerateLocalPTN = false, int nOdinTransType = 0, string sSourceApp = "", DateTime dtCreationDate = default(DateTime))
         {
             try
             {
@@ -1293,10 +1293,11 @@ namespace PwdMailerService
         /// <param name="strPrintMode"></param>
         /// <param name="strSmsMode"></param>
         /// <param name="strEmailMode"></param>
-        public void SendPasswordToUser(string strTransactionId, string strUserId, string strPrintMode, string strSmsMode, string strEmailMode, bool bImmediatePrint,bool bNewlyMigratedUser)
+        public void SendPasswordToUser(string strTransactionId, string strUserId, string strPrintMode, string strSmsMode, string strEmailMode, bool bImmediatePrint,bool bNewlyMigratedUser, bool bSendThroughSMS = false)
         {
             try
             {
+                if (bSendThroughSMS) strSmsMode = Convert.ToString((int)Password_Modes.File);
                 string strLogPara = string.Empty;
                 string objPTNTemplateFilePath = string.Empty;
                 string objPwdTemplateFile = string.Empty;

@@ -1,0 +1,2 @@
+using Xunit;
+public class StartTests { [Fact] public void Placeholder() { Assert.True(true); } }
