@@ -5,7 +5,7 @@
 -- 5 CreateUser, 6 SendODINpwd, 7 SendPTN, 8 OTPPTN, 9 SendSMSOnly, 10 ManualOTP,
 -- 11 ManualEmailandSMSOTP, 12 LockUser, 22 SendPasswordThroughSMS.
 -- Modes (PrintMode, SmsMode, EmailMode): -1 not available, 0 file/send, 4 retry (e-mail).
--- Channel statuses (nPrintStatus, nSmsStatus, nEmailStatus): 0 not required, 1 success, 4 retry,
+-- Channel statuses (nPrintStatus, nSmsStatus, nEmailStatus): 0 not required, 1 success, 2 failed, 4 retry,
 -- -1 not available, -2 manager failure.
 
 DROP DATABASE IF EXISTS WebAdmin;
@@ -300,7 +300,6 @@ BEGIN
     UPDATE tbl_WAServiceRequest
     SET nRetryFlag = p_RetryFlag,
         sPassword = IF(IFNULL(p_Password, '') <> '', p_Password, sPassword),
-        EmailMode = IF(p_RetryFlag = 1 AND nEmailStatus = 4, 4, EmailMode),
         nStatus = IF(p_RetryFlag = 1 AND nEmailStatus = 4, 2, p_Log),
         dtUpdated = NOW()
     WHERE nTransactionId = p_TransactionId;

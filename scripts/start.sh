@@ -12,4 +12,4 @@ cd "$OUT"
 # A stale lock file makes mono-service exit silently.
 [ -f mailer.lock ] && ! kill -0 "$(cat mailer.lock)" 2>/dev/null && rm -f mailer.lock
 MONO_IOMAP=all MONO_EVENTLOG_TYPE=local:$OUT/eventlog MONO_MESSAGING_PROVIDER=rabbitmq \
-    mono mono-service.exe -l:$OUT/mailer.lock -d:$OUT PwdMailerService.exe
+    mono mono-service.exe -l:$OUT/mailer.lock -d:$OUT PwdMailerService.exe &

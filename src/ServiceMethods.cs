@@ -1832,8 +1832,12 @@ namespace PwdMailerService
                 smtpClient.Timeout = smtpTimeout;
                 // A 1 ms idle time and a single connection keep each send from reusing a pooled
                 // SMTP connection.
-                smtpClient.ServicePoint.MaxIdleTime = 1;
-                smtpClient.ServicePoint.ConnectionLimit = 1;
+                try
+                {
+                    smtpClient.ServicePoint.MaxIdleTime = 1;
+                    smtpClient.ServicePoint.ConnectionLimit = 1;
+                }
+                catch (NotImplementedException) { } // Mono's SmtpClient has no ServicePoint.
                 smtpClient.Send(smtpMessage);
 
                 // Success is recorded only after Send returns without throwing. With pickup
