@@ -99,10 +99,7 @@ namespace PwdMailerService
                 string strMessage = "";
                 for (int i = 0; i < bapData.Length; i++)
                 {
-                    // Bytes are joined as decimal numbers with no separator, so { 1, 23 } and {
-                    // 12, 3 } both give "123"; the text cannot be split back into the original
-                    // bytes.
-                    strMessage = strMessage + bapData[i].ToString();
+                    strMessage = strMessage + (char)bapData[i];
                 }
                 if (peventtype == EventType.Information)
                 {

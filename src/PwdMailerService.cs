@@ -912,6 +912,7 @@ namespace PwdMailerService
                         {
                             Message message = queue.Receive(tm);
                             byte[] arrResponseMessage = new byte[message.BodyStream.Length];
+                            message.BodyStream.Position = 0; // Mono leaves a received body at its end.
                             // The body is copied before the task starts, so the handler never
                             // reads the Message after the receive loop moves on.
                             message.BodyStream.Read(arrResponseMessage, 0, arrResponseMessage.Length);
@@ -1118,10 +1119,9 @@ namespace PwdMailerService
                         ErrorLog.WriteLog("MailerService", "ProcessODINResponseMessage", "ODIN SERVER KEEP ALIVE - Keep Alive received for Manager : " + strManagerName + " from Manager IP : " + strIP);
 
                     // The list is keyed by the manager IP passed to AddTransactionIdToGlobalList.
-                    // Here the manager name from the message is used as the key, so a replay only
-                    // happens when the two values match. The call also empties the stored list, so
-                    // each waiting transaction is replayed once per keep-alive that finds it.
-                    List<string> strManagerWiseTransIds = GetManagerTransactionIdList(strManagerName);
+                    // The call also empties the stored list, so each waiting transaction is
+                    // replayed once per keep-alive that finds it.
+                    List<string> strManagerWiseTransIds = GetManagerTransactionIdList(strIP);
                     if (strManagerWiseTransIds != null && strManagerWiseTransIds.Count > 0)
                     { 
                         for (int i = 0; i < strManagerWiseTransIds.Count; i++)

@@ -2916,21 +2916,15 @@ namespace PwdMailerService
                     default:
                         break;
                 }
-                string strClientMobile = string.Empty;
-                if (objUser.MobileNo != null)
-                {
-                    strMobile = GenericMethods.UnCompress(objUser.MobileNo);
-                }
-
                 text = text.Replace("[NAME]", strName);
                 text = text.Replace("[ADDRESS1]", strAddress1);
                 text = text.Replace("[ADDRESS2]", strAddress2);
                 text = text.Replace("[PINCODE]", strPIN);
                 text = text.Replace("[CITY]", strCity);
-                text = text.Replace("[TELEPHONE]", strClientMobile);
-                text = text.Replace("[FAX]", string.Empty);
-                text = text.Replace("[PASSWORD]", objUser.Password);
-                text = text.Replace("[PTN]", objUser.PTN);
+                text = text.Replace("[TELEPHONE]", strMobile);
+                text = text.Replace("[FAX]", strFax);
+                text = text.Replace("[PASSWORD]", strPassword);
+                text = text.Replace("[PTN]", strPtn);
             }
             catch (Exception exc)
             {
@@ -3024,9 +3018,7 @@ namespace PwdMailerService
                 }
                 else
                 {
-                    // The non-ODIN call passes an empty string before EnteredBy, giving an
-                    // argument list different from the ODIN call above.
-                    bisUnlockFlagUpdated = (bool)db.ExecuteScalar("stp_WAUnlockPWDForPM", new object[] { objUser.UserId, objUser.GroupId, string.Empty, objUser.EnteredBy, Convert.ToInt32(strTransactionId) });
+                    bisUnlockFlagUpdated = (bool)db.ExecuteScalar("stp_WAUnlockPWDForPM", new object[] { objUser.UserId, objUser.GroupId, objUser.EnteredBy, Convert.ToInt32(strTransactionId) });
 
                     if (GenericConfigManager.IS_SSO_ENABLED == true && isSSOEnabled == false && bisUnlockFlagUpdated == true && GenericConfigManager.IS_SSO_UPDATE_FROM_WEBADMIN == true)
                     {
