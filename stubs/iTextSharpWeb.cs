@@ -149,7 +149,6 @@ namespace iTextSharpWeb.text
 
         public int Alignment
         {
-            get { return _inner.Alignment; }
             set { _inner.Alignment = value; }
         }
 
@@ -285,9 +284,7 @@ namespace iTextSharpWeb.text.pdf
     {
         public enum RenderingMode
         {
-            DESCRIPTION,
-            NAME_AND_DESCRIPTION,
-            GRAPHIC_AND_DESCRIPTION
+            DESCRIPTION
         }
 
         private readonly LibPdf.PdfSignatureAppearance _inner;
@@ -318,63 +315,32 @@ namespace iTextSharpWeb.text.pdf
 
         public bool Acro6Layers
         {
-            get { return _inner.Acro6Layers; }
             set { _inner.Acro6Layers = value; }
         }
 
         public int CertificationLevel
         {
-            get { return _inner.CertificationLevel; }
             set { _inner.CertificationLevel = value; }
         }
 
         public string Reason
         {
-            get { return _inner.Reason; }
             set { _inner.Reason = value; }
         }
 
         public string Contact
         {
-            get { return _inner.Contact; }
             set { _inner.Contact = value; }
         }
 
         public string Location
         {
-            get { return _inner.Location; }
             set { _inner.Location = value; }
         }
 
         public RenderingMode SignatureRenderingMode
         {
-            get
-            {
-                switch (_inner.Render)
-                {
-                    case LibPdf.PdfSignatureAppearance.SignatureRender.NameAndDescription:
-                        return RenderingMode.NAME_AND_DESCRIPTION;
-                    case LibPdf.PdfSignatureAppearance.SignatureRender.GraphicAndDescription:
-                        return RenderingMode.GRAPHIC_AND_DESCRIPTION;
-                    default:
-                        return RenderingMode.DESCRIPTION;
-                }
-            }
-            set
-            {
-                switch (value)
-                {
-                    case RenderingMode.NAME_AND_DESCRIPTION:
-                        _inner.Render = LibPdf.PdfSignatureAppearance.SignatureRender.NameAndDescription;
-                        break;
-                    case RenderingMode.GRAPHIC_AND_DESCRIPTION:
-                        _inner.Render = LibPdf.PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
-                        break;
-                    default:
-                        _inner.Render = LibPdf.PdfSignatureAppearance.SignatureRender.Description;
-                        break;
-                }
-            }
+            set { _inner.Render = LibPdf.PdfSignatureAppearance.SignatureRender.Description; }
         }
     }
 }
@@ -383,8 +349,7 @@ namespace iTextSharpWeb.text.pdf.security
 {
     public enum CryptoStandard
     {
-        CMS,
-        CADES
+        CMS
     }
 
     public interface IExternalSignature : LibSec.IExternalSignature
@@ -401,7 +366,7 @@ namespace iTextSharpWeb.text.pdf.security
     public static class MakeSignature
     {
         /// <summary>
-        /// Detached CMS/CAdES signature through the library's MakeSignature. Signing closes the
+        /// Detached CMS signature through the library's MakeSignature. Signing closes the
         /// stamper, so a later PdfStamper.Close does nothing.
         /// </summary>
         public static void SignDetached(PdfSignatureAppearance sap, IExternalSignature externalSignature,
@@ -409,7 +374,7 @@ namespace iTextSharpWeb.text.pdf.security
             LibPdf.IOcspClient ocspClient, LibPdf.ITsaClient tsaClient, int estimatedSize, CryptoStandard sigtype)
         {
             LibSec.MakeSignature.SignDetached(sap.Inner, externalSignature, chain, crlList, ocspClient, tsaClient,
-                estimatedSize, sigtype == CryptoStandard.CADES ? LibSec.CryptoStandard.Cades : LibSec.CryptoStandard.Cms);
+                estimatedSize, LibSec.CryptoStandard.Cms);
             sap.Stamper.MarkClosed();
         }
     }
