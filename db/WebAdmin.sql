@@ -251,14 +251,15 @@ BEGIN
     SELECT DISTINCT sManagerIP FROM vw_WAServiceRequest WHERE sBatchId = batch AND nOperationId = 6;
 END //
 
--- Manager requests that were never sent: RequestSent rows of manager (ODIN) users with
--- nOdinSentStatus 0. They are marked InProgress and returned.
+-- Manager requests that were never sent: RequestSent rows of manager (ODIN) users whose
+-- sign-in token came back (nOdinSentStatus 2, RecToken) and was not yet sent on to the manager.
+-- They are marked InProgress and returned.
 CREATE PROCEDURE stp_WAGetUnsentPendingServiceReq()
 BEGIN
     DECLARE batch VARCHAR(36) DEFAULT UUID();
     UPDATE tbl_WAServiceRequest r JOIN tbl_WAUser u ON u.nWAUserId = r.nWAUserId
     SET r.nEnteredStatus = r.nStatus, r.nStatus = 1, r.sBatchId = batch, r.dtUpdated = NOW()
-    WHERE r.nStatus = 3 AND r.nOdinSentStatus = 0 AND u.bODINUser = TRUE;
+    WHERE r.nStatus = 3 AND r.nOdinSentStatus = 2 AND r.nUnsolicitedSentStatus = 0 AND u.bODINUser = TRUE;
     SELECT * FROM vw_WAServiceRequest WHERE sBatchId = batch;
 END //
 

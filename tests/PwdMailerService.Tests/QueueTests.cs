@@ -114,6 +114,27 @@ namespace PwdMailerService.Tests
         }
 
         [Fact]
+        public void UnsentTokenRequestIsQueuedOnceAtStartAndSentOnKeepAlive()
+        {
+            Reset();
+            WithListener(service =>
+            {
+                int iTransactionId = AddRequest(AddUser("tokenuser", "127.0.0.1"), OperationId.ResetPassword, iStatus: 3);
+                Sql("UPDATE tbl_WAServiceRequest SET nOdinSentStatus = @p1 WHERE nTransactionId = @p0", iTransactionId, (int)OdinSentStatus.RecToken);
+                Call(service, "ProcessUnsentPendingServiceReq");
+                byte[] request = null;
+                for (int i = 0; i < 10 && request == null; i++)
+                {
+                    Send(ResponseQueue, Message(-10005, 124, 26, "127.0.0.1", 59, "MGR1"));
+                    request = Receive(ManagerQueue, 1);
+                }
+                Assert.Equal(new object[] { (short)OdinMsgCode.UPNCSSOTOKEN_REQ, "1|" + iTransactionId, "Secret12" }, new object[] { BitConverter.ToInt16(request, 7), Ascii(request, 58, 25), Ascii(request, 83, 32) });
+                WaitFor(() => Status(iTransactionId, "nUnsolicitedSentStatus") == 1);
+                Assert.Equal(0, Sql("CALL stp_WAGetUnsentPendingServiceReq()").Rows.Count);
+            });
+        }
+
+        [Fact]
         public void UnlockAndLockRequestsReachTheManager()
         {
             Reset();
