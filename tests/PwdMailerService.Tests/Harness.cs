@@ -118,6 +118,24 @@ namespace PwdMailerService.Tests
             return Sql("SELECT * FROM tbl_WAUser WHERE nWAUserId = @p0", iUserId).Rows[0];
         }
 
+        /// <summary>Sets config params (name, value, ...) and returns their former values in the same form.</summary>
+        public static string[] SetParams(params string[] nameValues)
+        {
+            string[] saved = (string[])nameValues.Clone();
+            for (int i = 0; i < nameValues.Length; i += 2)
+            {
+                saved[i + 1] = Sql("SELECT sParamValue FROM tbl_WAConfigParams WHERE sParamName = @p0", nameValues[i]).Rows[0][0].ToString();
+                Sql("UPDATE tbl_WAConfigParams SET sParamValue = @p1 WHERE sParamName = @p0", nameValues[i], nameValues[i + 1]);
+            }
+            return saved;
+        }
+
+        /// <summary>A user's stored password or PTN, decrypted.</summary>
+        public static string Stored(int iUserId, string strColumn)
+        {
+            return GenericMethods.DecryptPassword(User(iUserId)[strColumn].ToString());
+        }
+
         public static byte[] Compress(string strValue)
         {
             MemoryStream compressed = new MemoryStream();

@@ -228,18 +228,6 @@ namespace PwdMailerService.Tests
             Assert.Equal("Error occurred while fetching password.", Request(iNoPassword)["sMessage"]);
         }
 
-        /// <summary>Sets config params (name, value, ...) and returns their former values in the same form.</summary>
-        private static string[] SetParams(params string[] nameValues)
-        {
-            string[] saved = (string[])nameValues.Clone();
-            for (int i = 0; i < nameValues.Length; i += 2)
-            {
-                saved[i + 1] = Sql("SELECT sParamValue FROM tbl_WAConfigParams WHERE sParamName = @p0", nameValues[i]).Rows[0][0].ToString();
-                Sql("UPDATE tbl_WAConfigParams SET sParamValue = @p1 WHERE sParamName = @p0", nameValues[i], nameValues[i + 1]);
-            }
-            return saved;
-        }
-
         /// <summary>The one mail sent to the address.</summary>
         private static string Mail(string strAddress)
         {
@@ -252,12 +240,6 @@ namespace PwdMailerService.Tests
             Match match = Regex.Match(strText, Regex.Escape(strLabel) + @" (\w+)");
             Assert.True(match.Success, strLabel + " not in: " + strText);
             return match.Groups[1].Value;
-        }
-
-        /// <summary>A user's stored password or PTN, decrypted.</summary>
-        private static string Stored(int iUserId, string strColumn)
-        {
-            return GenericMethods.DecryptPassword(User(iUserId)[strColumn].ToString());
         }
 
         /// <summary>The next SMS record, checked to be the request's.</summary>

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using FT.GenericBL;
 using Xunit;
 using static PwdMailerService.Tests.Harness;
 using Service = PwdMailerService.PwdMailerService;
@@ -73,7 +72,7 @@ namespace PwdMailerService.Tests
                 Send(ResponseQueue, PasswordReply("mgruser", OperationId.CreateUser, iRefused, 7, "User is disabled"));
                 WaitFor(() => Status(iAccepted) == 4 && Status(iRefused) == 4);
                 string strPassword = Ascii(accepted, 83, 32);
-                Assert.Equal(strPassword, GenericMethods.DecryptPassword(User(iUserId)["sPassword"].ToString()));
+                Assert.Equal(strPassword, Stored(iUserId, "sPassword"));
                 WaitFor(() => Smtp.Messages.Any(m => m.Contains(strPassword)));
                 Assert.Equal(new[] { -2, -2, -2 }, new[] { Status(iRefused, "nPrintStatus"), Status(iRefused, "nSmsStatus"), Status(iRefused, "nEmailStatus") });
                 Assert.Equal("User is disabled", Request(iRefused)["sMessage"]);
@@ -84,7 +83,7 @@ namespace PwdMailerService.Tests
         public void KeepAliveReplaysTransactionsWaitingForThatManager()
         {
             Reset();
-            Sql("UPDATE tbl_WAConfigParams SET sParamValue = '10.1' WHERE sParamName = 'MANAGER_VERSION_10XPLUS_SSO_LIST'");
+            string[] saved = SetParams("MANAGER_VERSION_10XPLUS_SSO_LIST", "10.1");
             Sql("INSERT INTO tbl_WAOdinManagerSettings (sManagerIP, sManagerVersion) VALUES ('127.0.0.1', '10.1')");
             try
             {
@@ -104,12 +103,12 @@ namespace PwdMailerService.Tests
                     Send(ResponseQueue, PasswordReply("kauser", OperationId.ResetPassword, iTransactionId, 0));
                     string strPassword = Ascii(request, 83, 32);
                     WaitFor(() => Smtp.Messages.Any(m => m.Contains(strPassword)));
-                    Assert.Equal(strPassword, GenericMethods.DecryptPassword(User(iUserId)["sPassword"].ToString()));
+                    Assert.Equal(strPassword, Stored(iUserId, "sPassword"));
                 });
             }
             finally
             {
-                Sql("UPDATE tbl_WAConfigParams SET sParamValue = '' WHERE sParamName = 'MANAGER_VERSION_10XPLUS_SSO_LIST'");
+                SetParams(saved);
             }
         }
 
