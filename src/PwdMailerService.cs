@@ -1042,10 +1042,7 @@ namespace PwdMailerService
                             objUser.PANNo = drServiceReq["sPAN"].ToString();
                             objUser.PdfPwd = GenericMethods.GetPdfPassword(drServiceReq);
                             strCreationDate = drServiceReq["dtCreationDate"].ToString();
-                            // With no cached user, the login user id from the message stands in as
-                            // the password, so the value hashed and stored below comes from this
-                            // field and not from the original request.
-                            objUser.Password = strLoginUserID;
+                            objUser.Password = GenericMethods.DecryptPassword(drServiceReq["sPassword"].ToString());
                         }
                     }
                     if (objUser != null)

@@ -113,6 +113,27 @@ namespace PwdMailerService.Tests
         }
 
         [Fact]
+        public void ReplyForAnUncachedResetKeepsThePasswordSentToTheManager()
+        {
+            Reset();
+            Sql("INSERT INTO tbl_WAOdinManagerSettings (sManagerIP, sManagerVersion) VALUES ('127.0.0.1', '9.5')");
+            WithListener(service =>
+            {
+                int iUserId = AddUser("meera02", "127.0.0.1");
+                int iTransactionId = AddRequest(iUserId, OperationId.ExpirePassword, iSmsMode: 0);
+                ProcessPending(service);
+                string strPassword = Ascii(Receive(ManagerQueue, 5), 83, 32);
+                WaitFor(() => Smtp.Messages.Any(m => m.Contains("New password: " + strPassword)));
+
+                Send(ResponseQueue, PasswordReply("meera02", OperationId.ExpirePassword, iTransactionId, 0));
+                WaitFor(() => Smtp.Messages.Count == 2);
+                Assert.Equal(strPassword, Stored(iUserId, "sPassword"));
+                Assert.All(Smtp.Messages, m => Assert.Contains("New password: " + strPassword, m));
+                Assert.All(new[] { Receive(SmsQueue, 5), Receive(SmsQueue, 5) }, sms => Assert.Contains("is " + strPassword + " ", Ascii(sms, 1133, 877)));
+            });
+        }
+
+        [Fact]
         public void UnsentTokenRequestIsQueuedOnceAtStartAndSentOnKeepAlive()
         {
             Reset();
