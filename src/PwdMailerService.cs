@@ -958,7 +958,6 @@ namespace PwdMailerService
                 if (intMsgCode == (int)OdinMsgCode.UPDUSRPASSWD_RESP)
                 {
                     #region "UPDATE USER PASSWORD RESPONSE"
-                    string strLoginUserID = Encoding.ASCII.GetString(arrResponseMessage, 58, 25).TrimEnd('\0');
                     // A zero status word means the manager accepted the update. Any other value is
                     // treated as a failure, and the same word is logged as the error code.
                     bool bOdinstatus = BitConverter.ToInt16(arrResponseMessage, 83) == 0 ? true : false;
