@@ -25,11 +25,12 @@ namespace PwdMailerService
                 // must have them. The new source only becomes usable once the system registers it.
                 EventLog.CreateEventSource(strpSource, strpLogFileName, strpMachineName);
             }
-            // Source and Log must match the registration made above; a source already tied to
-            // another log makes writes fail.
+            // Source, Log and machine must match the registration made above; a source already tied
+            // to another log makes writes fail.
             eventlog = new EventLog();
             eventlog.Source = strpSource;
             eventlog.Log = strpLogFileName;
+            eventlog.MachineName = strpMachineName;
 
             // set the overflow policy to overwrite old entries as needed
             // Mono's event log does not support overflow policies and throws here.

@@ -396,11 +396,11 @@ namespace PwdMailerService
                     {
                         DataRowCollection drCollPendServiceReq = dtPendServiceReq.Rows;
                         int nCounter = 0;
-                        // The count is set before any work item is queued. Each ProcessWebRequest
+                        // The count is raised before any work item is queued. Each ProcessWebRequest
                         // decrements it in its finally block, and the last one to finish releases
-                        // the WaitOne below. Items queued by ProcessUnsentPendingServiceReq also
-                        // decrement this same counter.
-                        iTotalMailCount = dtPendServiceReq.Rows.Count;
+                        // the WaitOne below. Items queued by ProcessUnsentPendingServiceReq are
+                        // counted in the same way, so the wait also covers those still running.
+                        Interlocked.Add(ref iTotalMailCount, dtPendServiceReq.Rows.Count);
                         // Reset comes before queuing so that a Set left over from the previous
                         // batch cannot let WaitOne return early.
                         oPendingReqCompletion.Reset();
@@ -436,6 +436,7 @@ namespace PwdMailerService
                 DataSet dsServiceReq = WebAdminDatabase.ExecuteDataSet("stp_WAGetUnsentPendingServiceReq");
                 if (dsServiceReq != null && dsServiceReq.Tables[0].Rows.Count > 0)
                 {
+                    Interlocked.Add(ref iTotalMailCount, dsServiceReq.Tables[0].Rows.Count);
                     foreach (DataRow drServiceReq in dsServiceReq.Tables[0].Rows)
                     {
                         ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessWebRequest), drServiceReq);
@@ -838,12 +839,14 @@ namespace PwdMailerService
                     try
                     {
                         string strProcName = "Exec stp_WAGetODINPassword";
-                        SqlConnection oSqlConn = new SqlConnection(strFinalConnString);
-                        oSqlConn.Open();
-                        SqlCommand cmd = new SqlCommand(strProcName, oSqlConn);
-                        cmd.CommandTimeout = 0;
-                        SqlDataAdapter adp = new SqlDataAdapter(cmd);
-                        adp.Fill(dsPassword);
+                        using (SqlConnection oSqlConn = new SqlConnection(strFinalConnString))
+                        using (SqlCommand cmd = new SqlCommand(strProcName, oSqlConn))
+                        using (SqlDataAdapter adp = new SqlDataAdapter(cmd))
+                        {
+                            oSqlConn.Open();
+                            cmd.CommandTimeout = 0;
+                            adp.Fill(dsPassword);
+                        }
                     }
                     catch (Exception ex)
                     {

@@ -43,7 +43,7 @@ namespace PwdMailerService
                     Database db = DatabaseFactory.CreateDatabase(objUser.UserInfo.WEBADMINConString, true);
                     if ((bool)db.ExecuteScalar("stp_WAResetPwdAndUpdateStatusForPM", new object[] { objUser.UserId, objUser.GroupId, pwd, objUser.EnteredBy, System.Convert.ToInt32(strTransactionId), 0, string.Empty, iPrintMode + iSmsMode + iEmailMode }))
                     {
-                        NotifyResetUserPwd(strTransactionId, strUserId, strPrintMode, strSmsMode, strEmailMode, iOperationId, bImmediatePrint);
+                        NotifyResetUserPwd(strTransactionId, strUserId, iPrintMode.ToString(), iSmsMode.ToString(), iEmailMode.ToString(), iOperationId, bImmediatePrint);
                     }
                 }
             }

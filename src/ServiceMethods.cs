@@ -105,6 +105,7 @@ namespace PwdMailerService
         {
             objUser = objCurrUser;
             logwriter = new LogWriter("PasswordMailer", "PwdMailerService", ".");
+            smtpTimeout = 300000;
             string strsmtpTimeoutValue = ConfigurationManager.AppSettings["SMTPTimeout"];
             if (strsmtpTimeoutValue != null && string.Empty != strsmtpTimeoutValue)
             {
@@ -278,8 +279,7 @@ namespace PwdMailerService
                     }
 
                     
-                    // This flag gates only the print section. SMS and email below still run when
-                    // the stored procedure returns false.
+                    // SMS, email and print run only when the stored procedure saved the PTN.
                     bool bPTNollbackFlag = false;
                     Database db = DatabaseFactory.CreateDatabase(objUser.UserInfo.WEBADMINConString, true);
                     // The stored procedure's scalar result is unboxed straight to bool. A null or
@@ -296,6 +296,7 @@ namespace PwdMailerService
                     else
                     {
                         SetSendModeStatus(strTransactionId, "Not an odin User. PTN generation failed", -2, -2, -2);
+                        return;
                     }
 
                     string objPTNTemplateFilePath = string.Empty;
@@ -315,7 +316,7 @@ namespace PwdMailerService
 
                             // The length checks run on objUser.MobileNo as stored, before
                             // UnCompress is applied further down.
-                            if (objUser.MobileNo.Length == 0)
+                            if (objUser.MobileNo == null || objUser.MobileNo.Length == 0)
                             {
                                 SetSendModeStatus(strTransactionId, "Mobile Number does not exist", (int)Print_Mode_Status.NotRequired, (int)Mail_Sms_Mode_Status.Failed, (int)Mail_Sms_Mode_Status.NotRequired);
                             }
@@ -491,9 +492,7 @@ namespace PwdMailerService
                                 {
                                     if (bImmediatePrint == true)
                                     {
-                                        // This passes objUser.Password, although this flow
-                                        // generated a PTN.
-                                        InsertPasswordToPrint(strTransactionId, objUser.Password);
+                                        InsertPasswordToPrint(strTransactionId, objUser.PTN);
                                     }
 
                                 }
@@ -844,7 +843,7 @@ namespace PwdMailerService
 
                     if (isUserUpdated == true)
                     {
-                        NotifyResetUserPwd(strTransactionId, strUserId, strPrintMode, strSmsMode, strEmailMode, iOperationId, bImmediatePrint);
+                        NotifyResetUserPwd(strTransactionId, strUserId, iPrintMode.ToString(), iSmsMode.ToString(), iEmailMode.ToString(), iOperationId, bImmediatePrint);
                     }
                 }
             }
@@ -877,8 +876,6 @@ namespace PwdMailerService
                     {
                         strLogPara = "Sms sent to the user for = " + strUserId;
 
-                        // This path also guards against a null MobileNo, which the PTN path does
-                        // not.
                         if (objUser.MobileNo != null && objUser.MobileNo.Length != 0)
                         {
                             if (objUser.MobileNo.Length < 10)
@@ -1223,7 +1220,7 @@ namespace PwdMailerService
 
                 if (bIsOdinUserUpdated == true)
                 {
-                    NotifyResetUserPwd(strTransactionId, strUserId, strPrintMode, strSmsMode, strEmailMode, Convert.ToInt32(iOperationId), bImmediatePrint);
+                    NotifyResetUserPwd(strTransactionId, strUserId, iPrintMode.ToString(), iSmsMode.ToString(), iEmailMode.ToString(), Convert.ToInt32(iOperationId), bImmediatePrint);
                 }
             }
             catch (Exception exc)
@@ -1772,9 +1769,9 @@ namespace PwdMailerService
         /// <param name="strTransactionId"></param>
         public void SendMailToUser(string strFromAddress, List<string> lstToAddress, List<string> lstCC, string strSubject, string strBody, List<string> lstFilePaths, bool bIsHtml, string strTransactionId)
         {
+            MailMessage smtpMessage = new MailMessage();
             try
             {
-                MailMessage smtpMessage = new MailMessage();
                 smtpMessage.Body = strBody;
                 smtpMessage.Subject = strSubject;
                 smtpMessage.From = new MailAddress(strFromAddress);
@@ -1886,7 +1883,12 @@ namespace PwdMailerService
                 logwriter.WriteLog("MailerService", "ServiceMethods", "SendMailToUser", "Email : " + String.Join(",", lstToAddress.ToArray()) + " ,strTransactionId :" + strTransactionId + ",Exception:  " + e.ToString(), EventType.Error);
                 SetSendModeStatus(strTransactionId, e.Message, (int)Print_Mode_Status.NotRequired, (int)Print_Mode_Status.NotRequired, (int)Mail_Sms_Mode_Status.Failed);
             }
-
+            finally
+            {
+                // Closes the attachment files; Mono's MailMessage.Dispose leaves them open.
+                smtpMessage.Attachments.Dispose();
+                smtpMessage.Dispose();
+            }
         }
 
         private void smtpClient_SendCompleted(Object sender, System.ComponentModel.AsyncCompletedEventArgs e)
@@ -2625,11 +2627,14 @@ namespace PwdMailerService
                 byte[] strPassword = null;
                 try
                 {
-                    // A failed fetch is swallowed and leaves strPassword null. The Length check
-                    // below then throws, and the catch records the error on the transaction.
+                    // A failed fetch records its own error on the transaction and ends here.
                     strPassword = (byte[])db.ExecuteScalar("stp_WAGetMigratedOdinUserPwd", new object[] { Convert.ToInt32(strUserId), strTransactionId });
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    SetSendModeStatusError(strTransactionId, e.Message);
+                    return;
+                }
 
                 int iPrintMode = strPrintMode != string.Empty ? Convert.ToInt32(strPrintMode) : 0;
                 int iSmsMode = strSmsMode != string.Empty ? Convert.ToInt32(strSmsMode) : 0;

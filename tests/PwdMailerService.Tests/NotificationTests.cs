@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using FT.GenericBL;
@@ -39,6 +40,8 @@ namespace PwdMailerService.Tests
                 // The text letter carries the password and the telephone padded to 14.
                 Assert.Contains(SpooledPrints(), p => p.Contains("Password: " + strPassword) && p.Contains("Telephone: 9876543210      Fax:"));
                 Assert.Equal(new[] { 4, 1, 1, 1 }, Statuses(iReset));
+                // The mails' attachment files are closed once sent.
+                using (File.Open(Path.Combine(OutDir, "Attachments", "clientlogo.gif"), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
 
                 Assert.Equal("Email Id does not exist", Request(iFailed)["sMessage"].ToString().Trim());
                 Assert.Equal(2, Convert.ToInt32(Request(iFailed)["nEmailStatus"]));
@@ -102,7 +105,14 @@ namespace PwdMailerService.Tests
                 .Select((op, i) => new { User = AddUser("p" + i, strEmail: "p" + i + "@localhost"), Op = op, Label = op == OperationId.ManualOTP ? "New PTN:" : "PTN:" }).ToList();
             foreach (var c in cases)
                 AddRequest(c.User, c.Op);
-            ProcessPending(service);
+            // A user with no mobile number still gets the mail; one renamed after the poll, whose
+            // PTN cannot be stored, gets nothing.
+            int iNoMobile = AddRequest(AddUser("n", strEmail: "n@localhost", strMobile: null), OperationId.SendPTN, iSmsMode: 0);
+            int iRenamed = AddRequest(AddUser("g", strEmail: "g@localhost"), OperationId.SendPTN, iSmsMode: 0);
+            DataTable dtPending = (DataTable)Call(service, "GetPendingServiceReq");
+            Sql("UPDATE tbl_WAUser SET sLoginUserId = 'g2' WHERE sLoginUserId = 'g'");
+            foreach (DataRow drRequest in dtPending.Rows)
+                service.ProcessWebRequest(drRequest);
 
             foreach (var c in cases)
             {
@@ -110,6 +120,11 @@ namespace PwdMailerService.Tests
                 Assert.Equal(6, strPtn.Length);
                 Assert.Equal(strPtn, Stored(c.User, "sPTN"));
             }
+            Assert.Equal(6, Value(Mail("n@localhost"), "PTN:").Length);
+            Assert.Equal(2, Convert.ToInt32(Request(iNoMobile)["nSmsStatus"]));
+            Assert.DoesNotContain(Smtp.Messages, m => m.Contains("<g@localhost>"));
+            Assert.Null(Receive(SmsQueue, 1));
+            Assert.Equal("Not an odin User. PTN generation failed", Request(iRenamed)["sMessage"]);
         }
 
         [Fact]
@@ -194,10 +209,13 @@ namespace PwdMailerService.Tests
             Service service = LicensedService();
             int iUser = AddUser("x");
             int iRequest = AddRequest(iUser, OperationId.ResetPassword, iPrintMode: 0, bImmediatePrint: true);
+            int iPtnRequest = AddRequest(AddUser("p", strEmail: "p@localhost"), OperationId.SendPTN, iPrintMode: 0, bImmediatePrint: true);
             SetAppSetting("ServiceMode", "EMAILSMS");
             ProcessPending(service);
             string strPassword = Value(Mail("user@localhost"), "New password:");
             Assert.DoesNotContain(SpooledPrints(), p => p.Contains(strPassword));
+            // A PTN request hands over the new PTN, not the password.
+            Assert.Equal(Value(Mail("p@localhost"), "PTN:"), GenericMethods.DecryptPassword(Sql("SELECT sPassword FROM tbl_WAPrintRequest WHERE nTransactionId = @p0", iPtnRequest).Rows[0][0].ToString()));
 
             SetAppSetting("ServiceMode", "PRINT");
             ProcessPending(service);
