@@ -165,12 +165,13 @@ namespace PwdMailerService.Tests
             return Convert.ToInt32(Sql("SELECT MAX(nTransactionId) FROM tbl_WAServiceRequest").Rows[0][0]);
         }
 
-        /// <summary>Fetches the pending rows as the polling loop does and processes each one.</summary>
-        public static void ProcessPending(Service service)
+        /// <summary>Fetches the pending rows as the polling loop does, runs afterFetch if given, and processes each one.</summary>
+        public static void ProcessPending(Service service, Action afterFetch = null)
         {
             string strFetch = ConfigurationManager.AppSettings["ServiceMode"] == "PRINT" ? "GetPendingServiceReqPrint" : "GetPendingServiceReq";
             DataTable dtPending = (DataTable)Call(service, strFetch);
             Assert.NotNull(dtPending);
+            afterFetch?.Invoke();
             foreach (DataRow drRequest in dtPending.Rows)
                 service.ProcessWebRequest(drRequest);
         }

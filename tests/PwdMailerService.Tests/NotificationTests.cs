@@ -109,10 +109,7 @@ namespace PwdMailerService.Tests
             // PTN cannot be stored, gets nothing.
             int iNoMobile = AddRequest(AddUser("n", strEmail: "n@localhost", strMobile: null), OperationId.SendPTN, iSmsMode: 0);
             int iRenamed = AddRequest(AddUser("g", strEmail: "g@localhost"), OperationId.SendPTN, iSmsMode: 0);
-            DataTable dtPending = (DataTable)Call(service, "GetPendingServiceReq");
-            Sql("UPDATE tbl_WAUser SET sLoginUserId = 'g2' WHERE sLoginUserId = 'g'");
-            foreach (DataRow drRequest in dtPending.Rows)
-                service.ProcessWebRequest(drRequest);
+            ProcessPending(service, () => Sql("UPDATE tbl_WAUser SET sLoginUserId = 'g2' WHERE sLoginUserId = 'g'"));
 
             foreach (var c in cases)
             {
