@@ -36,7 +36,7 @@ namespace PwdMailerService
 
         private static ConcurrentDictionary<string, List<string>> dcManagerWiseTransactionIdList = new ConcurrentDictionary<string, List<string>>();
 
-        System.Threading.CancellationToken cancelTokenSrc;
+        System.Threading.CancellationToken cancelToken;
 
         private int iRetryTimeout = 120;
 
@@ -86,13 +86,13 @@ namespace PwdMailerService
 
                 thStart = new Thread(new ThreadStart(StartMailerService));
                 thStart.Start();
-                cancelTokenSrc = new CancellationToken();
+                cancelToken = new CancellationToken();
                 if (ConfigurationManager.AppSettings["ServiceMode"] != "PRINT")
                 {
                     System.Threading.Tasks.Task.Factory.StartNew(() =>
                     {
                         this.ProcessODINResponseQueue();
-                    }, cancelTokenSrc, System.Threading.Tasks.TaskCreationOptions.LongRunning,
+                    }, cancelToken, System.Threading.Tasks.TaskCreationOptions.LongRunning,
               System.Threading.Tasks.TaskScheduler.Current);
                 }
             }
@@ -241,7 +241,7 @@ namespace PwdMailerService
                 if (ConfigurationManager.AppSettings["LicensingStatus"].ToString() == "OFF")
                 {
                     objLicenseVerifier.CreateLicesningOffFeatureList();
-                    /* Populscom Configuration parameters from License file and webadmin db
+                    /* Populate Configuration parameters from License file and webadmin db
                        into SingleConStrings.DAT file which is used throughout the application for reading
                        configuration parameters.*/
                     if (EnsureDBConnectionAndPopulateConfig(sConfigPath, objLicenseVerifier.LicenseFeatureList))
@@ -256,7 +256,7 @@ namespace PwdMailerService
 
                 else if (objLicenseVerifier.VerifyLicense(true) == true)
                 {
-                    /* Populscom Configuration parameters from License file and webadmin db
+                    /* Populate Configuration parameters from License file and webadmin db
                        into SingleConStrings.DAT file which is used throughout the application for reading
                        configuration parameters.*/
                     if (EnsureDBConnectionAndPopulateConfig(sConfigPath, objLicenseVerifier.LicenseFeatureList))
@@ -573,7 +573,7 @@ namespace PwdMailerService
                 // With RecToken status the stored password is encrypted. It is decrypted so the
                 // later token request sends the plain value, and these operations skip
                 // regeneration and just wait for the manager.
-                if (objUser.OdinSentStatus == Convert.ToString(Convert.ToInt32(OdinSentStatus.RecToken)))
+                if (objUser.OdinSentStatus == Convert.ToString((int)OdinSentStatus.RecToken))
                 {
                     objUser.Password = GenericMethods.DecryptPassword(objUser.Password);
                 }
@@ -598,13 +598,13 @@ namespace PwdMailerService
                     {
                         if (strOperationId.Trim() == Convert.ToString((int)OperationId.ResetPassword)) //1-Reset Password, 2-Expire Password
                         {
-                            if (objUser.OdinSentStatus == Convert.ToString(Convert.ToInt32(OdinSentStatus.RecToken))) { bResponseToBeWaited = true; }
+                            if (objUser.OdinSentStatus == Convert.ToString((int)OdinSentStatus.RecToken)) { bResponseToBeWaited = true; }
                             else
                                 bResponseToBeWaited = objServiceMethods.ResetUserPwdAndNotify(strTransactionId, strWAUserId, strPrintMode, strSmsMode, strEmailMode, (int)OperationId.ResetPassword, bImmediatePrint);
                         }
                         else if (strOperationId.Trim() == Convert.ToString((int)OperationId.ExpirePassword))
                         {
-                            if (objUser.OdinSentStatus == Convert.ToString(Convert.ToInt32(OdinSentStatus.RecToken))) { bResponseToBeWaited = true; }
+                            if (objUser.OdinSentStatus == Convert.ToString((int)OdinSentStatus.RecToken)) { bResponseToBeWaited = true; }
                             else
                                 bResponseToBeWaited = objServiceMethods.ResetUserPwdAndNotify(strTransactionId, strWAUserId, strPrintMode, strSmsMode, strEmailMode, (int)OperationId.ExpirePassword, bImmediatePrint);
                         }
@@ -638,13 +638,13 @@ namespace PwdMailerService
                             objServiceMethods.GeneratePtnAndNotify(strTransactionId, strWAUserId, strPrintMode, strSmsMode, strEmailMode, (int)OperationId.ManualEmailandSMSOTP, bImmediatePrint, 'E', true, nOdinTransType, sSourceApp, dtCreationDate);
                         else if (strOperationId.Trim() == Convert.ToString((int)OperationId.UnlockUser))
                         {
-                            if (objUser.OdinSentStatus == Convert.ToString(Convert.ToInt32(OdinSentStatus.RecToken))) { bResponseToBeWaited = true; }
+                            if (objUser.OdinSentStatus == Convert.ToString((int)OdinSentStatus.RecToken)) { bResponseToBeWaited = true; }
                             else
                                 bResponseToBeWaited = objServiceMethods.UnlockUser(strTransactionId, strWAUserId, (int)OperationId.UnlockUser);
                         }
                         else if (strOperationId.Trim() == Convert.ToString((int)OperationId.CreateUser))
                         {
-                            if (objUser.OdinSentStatus == Convert.ToString(Convert.ToInt32(OdinSentStatus.RecToken))) { bResponseToBeWaited = true; }
+                            if (objUser.OdinSentStatus == Convert.ToString((int)OdinSentStatus.RecToken)) { bResponseToBeWaited = true; }
                             else
                                 bResponseToBeWaited = objServiceMethods.CreateUser(strTransactionId, strWAUserId, strPrintMode, strSmsMode, strEmailMode, (int)OperationId.CreateUser, bImmediatePrint);
                         }
@@ -661,13 +661,13 @@ namespace PwdMailerService
                         // are decrypted before the notification is resent.
                         objUser.Password = GenericMethods.DecryptPassword(objUser.Password);
                         if (!String.IsNullOrEmpty(objUser.PTN)) objUser.PTN = GenericMethods.DecryptPassword(objUser.PTN);
-                        int OPERATIONID = Convert.ToInt32(strOperationId.Trim());
-                        switch (OPERATIONID)
+                        int iOperationId = Convert.ToInt32(strOperationId.Trim());
+                        switch (iOperationId)
                         {
                             case (int)OperationId.ResetPassword:
                             case (int)OperationId.ExpirePassword:
                             case (int)OperationId.CreateUser:
-                                objServiceMethods.RetryNotifyResetUserPwd(strTransactionId, strWAUserId, strEmailMode, OPERATIONID);
+                                objServiceMethods.RetryNotifyResetUserPwd(strTransactionId, strWAUserId, strEmailMode, iOperationId);
                                 break;
                             case (int)OperationId.SendPassword:
                             case (int)OperationId.SendPasswordThroughSMS:
@@ -676,14 +676,14 @@ namespace PwdMailerService
                             case (int)OperationId.SendPTN:
                                 char NewOrSamePtn = 'Y';
                                 if (!string.IsNullOrEmpty(objUser.PTN)) NewOrSamePtn = 'N';
-                                objServiceMethods.RetryGeneratePtnAndNotify(strTransactionId, strWAUserId, strEmailMode, OPERATIONID, NewOrSamePtn);
+                                objServiceMethods.RetryGeneratePtnAndNotify(strTransactionId, strWAUserId, strEmailMode, iOperationId, NewOrSamePtn);
                                 break;
                             case (int)OperationId.OTPPTN:
-                                objServiceMethods.RetryGeneratePtnAndNotify(strTransactionId, strWAUserId, strEmailMode, OPERATIONID, 'Y');
+                                objServiceMethods.RetryGeneratePtnAndNotify(strTransactionId, strWAUserId, strEmailMode, iOperationId, 'Y');
                                 break;
                            
                             case (int)OperationId.SendSMSOnly:
-                                objServiceMethods.RetryGeneratePtnAndNotify(strTransactionId, strWAUserId, strEmailMode, OPERATIONID, 'S');
+                                objServiceMethods.RetryGeneratePtnAndNotify(strTransactionId, strWAUserId, strEmailMode, iOperationId, 'S');
                                 break;
                                 
 
@@ -701,16 +701,15 @@ namespace PwdMailerService
                     }
                     else
                     {
-                        #region "Calcuating Retried Cases"
+                        #region "Calculating Retried Cases"
                         try
                         {
-                            DateTime dtTransCreationTime = Convert.ToDateTime(dtCreationDate);
                             // The request counts as retryable (status 1) only while it is at most
                             // iRetryTimeout minutes old. With the default 120, a request created
                             // 90 minutes ago gives 1 and one created 150 minutes ago gives 0. Abs
                             // also treats a creation time that many minutes in the future as
                             // within the window.
-                            if ((Math.Abs(Convert.ToInt32((DateTime.Now - dtTransCreationTime).TotalMinutes)) <= iRetryTimeout)) isSendStatus = 1; else isSendStatus = 0;
+                            if ((Math.Abs(Convert.ToInt32((DateTime.Now - dtCreationDate).TotalMinutes)) <= iRetryTimeout)) isSendStatus = 1; else isSendStatus = 0;
                         }
                         catch (Exception ex)
                         {
@@ -922,7 +921,7 @@ namespace PwdMailerService
                             System.Threading.Tasks.Task.Factory.StartNew(() =>
                             {
                                 this.ProcessODINResponseMessage(arrResponseMessage);
-                            }, cancelTokenSrc, System.Threading.Tasks.TaskCreationOptions.LongRunning,
+                            }, cancelToken, System.Threading.Tasks.TaskCreationOptions.LongRunning,
                      System.Threading.Tasks.TaskScheduler.Current);
                         }
                         catch (MessageQueueException mqex)
@@ -963,11 +962,11 @@ namespace PwdMailerService
                     #region "UPDATE USER PASSWORD RESPONSE"
                     // A zero status word means the manager accepted the update. Any other value is
                     // treated as a failure, and the same word is logged as the error code.
-                    bool bOdinstatus = BitConverter.ToInt16(arrResponseMessage, 83) == 0 ? true : false;
+                    bool bOdinstatus = BitConverter.ToInt16(arrResponseMessage, 83) == 0;
                     string strLoginGroupIDTransactionId = Encoding.ASCII.GetString(arrResponseMessage, 85, 14).TrimEnd('\0');
                     // On failure this 256-byte field holds the manager's error text, which is why
                     // it is logged and stored as the send-mode status message.
-                    string strTelephoneNumber = Encoding.ASCII.GetString(arrResponseMessage, 99, 256).TrimEnd('\0');
+                    string strOdinErrorMessage = Encoding.ASCII.GetString(arrResponseMessage, 99, 256).TrimEnd('\0');
                     int ErrorCode = BitConverter.ToInt16(arrResponseMessage, 83);
 
                     // The group/transaction field carries "operationId|transactionId". A value
@@ -1060,10 +1059,10 @@ namespace PwdMailerService
                         }
                         else
                         {
-                            ErrorLog.WriteLog("MailerService", "ProcessODINResponseMessage", "UPDATE USER PASSWORD RESPONSE from ODIN ErroCode and Errror " + ErrorCode + " " + strTelephoneNumber);
-                            objServiceMethods.SetSendModeStatus(strTransactionId, strTelephoneNumber, (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures);
+                            ErrorLog.WriteLog("MailerService", "ProcessODINResponseMessage", "UPDATE USER PASSWORD RESPONSE from ODIN ErroCode and Errror " + ErrorCode + " " + strOdinErrorMessage);
+                            objServiceMethods.SetSendModeStatus(strTransactionId, strOdinErrorMessage, (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures);
                         }
-                        #region "Calcuating Retried Cases"
+                        #region "Calculating Retried Cases"
                         try
                         {
                             DateTime dtTransCreationTime = Convert.ToDateTime(strCreationDate);
@@ -1104,7 +1103,7 @@ namespace PwdMailerService
                     string strSSOToken = Encoding.ASCII.GetString(arrResponseMessage, 195, 31).TrimEnd('\0');
                     // In this response type, a value of 1 at byte 9 signals success, unlike the
                     // zero-means-success rule of the password response.
-                    bool bOdinstatus = operationIdFailure == 1 ? true : false;
+                    bool bOdinstatus = operationIdFailure == 1;
 
                     SSO.UpdatetSSOToken(strLoginUserID, strLoginGroupIDTransactionId, strControlNumber, strSSOToken, bOdinstatus);
                 }
@@ -1136,7 +1135,7 @@ namespace PwdMailerService
                                 System.Threading.Tasks.Task.Factory.StartNew(() =>
                                 {
                                     WritePasswordToOdinMSMQ(strTransactionId, objUser);
-                                }, cancelTokenSrc, System.Threading.Tasks.TaskCreationOptions.LongRunning,
+                                }, cancelToken, System.Threading.Tasks.TaskCreationOptions.LongRunning,
                           System.Threading.Tasks.TaskScheduler.Current);                                
                             }
                             else
@@ -1171,7 +1170,7 @@ namespace PwdMailerService
                 bool unlockAccount = false;
                 int operationId = Convert.ToInt32(objUser.DataRowForPM["nOperationId"]);
                 if (operationId == (int)OperationId.UnlockUser) { unlockAccount = true; }
-                if (objUser.OdinSentStatus == Convert.ToString(Convert.ToInt32(OdinSentStatus.RecToken))) { intUserPwMsgCode = (int)OdinMsgCode.UPNCSSOTOKEN_REQ; }
+                if (objUser.OdinSentStatus == Convert.ToString((int)OdinSentStatus.RecToken)) { intUserPwMsgCode = (int)OdinMsgCode.UPNCSSOTOKEN_REQ; }
                 bool bStatus = GenericMethods.WritePasswordToOdinManager(objUser.UserId, objUser.ODINGroupId, objUser.Password, objUser.ManagerIP, strTransactionId
                                                       , operationId, intUserPwMsgCode, unlockAccount, objUser.ManagerVersion);
                 if (ConfigurationManager.AppSettings["ErrorLogging"] == "ON")
@@ -1179,9 +1178,9 @@ namespace PwdMailerService
                 if (intUserPwMsgCode == (int)OdinMsgCode.UPNCSSOTOKEN_REQ)
                 {
                     if (!bStatus) ErrorLog.WriteLog("PwdMailerService.cs", "WritePasswordToOdinMSMQ", strTransactionId + "Unsolicited password/unlock update to Odin Manager failed for SSO User");
-                    ServiceMethods.SetODINUnsolicitedSentStatuss(strTransactionId, bStatus);
+                    ServiceMethods.SetODINUnsolicitedSentStatus(strTransactionId, bStatus);
                 }
-                else if (bStatus) ServiceMethods.SetODINSendStatus(strTransactionId, 1); // Move to Odin request SENT
+                else if (bStatus) ServiceMethods.SetODINSendStatus(strTransactionId, (int)OdinSentStatus.Sent);
                 else
                 {
                     ServiceMethods objServiceMethods = new ServiceMethods(objUser);

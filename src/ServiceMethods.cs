@@ -3128,7 +3128,7 @@ namespace PwdMailerService
         /// </summary>
         /// <param name="strTransactionId"></param>
         /// <param name="bODINSendStatus"></param>
-        public static void SetODINUnsolicitedSentStatuss(string strTransactionId, bool bODINSendStatus)
+        public static void SetODINUnsolicitedSentStatus(string strTransactionId, bool bODINSendStatus)
         {
             try
             {
@@ -3138,7 +3138,7 @@ namespace PwdMailerService
             }
             catch (Exception e)
             {
-                ErrorLog.WriteLog("Functions.cs", "SetODINUnsolicitedSentStatuss", GenericConfigManager.EXCEPTION_STACKTRACE_STATUS, e);
+                ErrorLog.WriteLog("Functions.cs", "SetODINUnsolicitedSentStatus", GenericConfigManager.EXCEPTION_STACKTRACE_STATUS, e);
             }
         }
 
