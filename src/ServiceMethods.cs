@@ -143,14 +143,12 @@ namespace PwdMailerService
         {
             try
             {
-                string _allowedChars = string.Empty;
-                _allowedChars = "Aa23b4C5c6D7d2E9eFf24G3g4H5h657J9j6Kk2347M5m6N7nPp2Q3q9R4r5Ss6Tt7UuV9vWw2X3x4Y5y6Z7z";
+                string _allowedChars = "Aa23b4C5c6D7d2E9eFf24G3g4H5h657J9j6Kk2347M5m6N7nPp2Q3q9R4r5Ss6Tt7UuV9vWw2X3x4Y5y6Z7z";
                 int Length = 12;
                 // When TryParse fails it writes 0 into Length, so the default of 12 survives only
                 // when the configured value parses.
                 int.TryParse(Convert.ToString(ConfigManager.RESET_PASSWORD_LENGTH), out Length);
                 char[] chars = new char[Length];
-                int allowedCharCount = _allowedChars.Length;
 
                 for (int i = 0; i < Length; i++)
                 {
@@ -180,12 +178,10 @@ namespace PwdMailerService
         {
             try
             {
-                string _allowedChars = string.Empty;
-                _allowedChars = "A1a2B3b41C5c6D7d82E9e0F1f24G3g4H5h65I7i8J9j06K1k2L3l47M5m6N7n8OoP1p2Q3q9R4r5Ss6Tt7Uu8V9v0W1w2X3x4Y5y6Z7z0";
+                string _allowedChars = "A1a2B3b41C5c6D7d82E9e0F1f24G3g4H5h65I7i8J9j06K1k2L3l47M5m6N7n8OoP1p2Q3q9R4r5Ss6Tt7Uu8V9v0W1w2X3x4Y5y6Z7z0";
                 int Length = 6;
                 int.TryParse(Convert.ToString(ConfigManager.PTN_LENGTH), out Length);
                 char[] chars = new char[Length];
-                int allowedCharCount = _allowedChars.Length;
 
                 for (int i = 0; i < Length; i++)
                 {
@@ -227,7 +223,7 @@ namespace PwdMailerService
                 // example 'S', reuses the encrypted PTN already held on the user.
                 if (chrCreatePTN == 'N')
                 {
-                    SetSendModeStatus(strTransactionId, "PTN already exists for the user", -2, -2, -2);
+                    SetSendModeStatus(strTransactionId, "PTN already exists for the user", (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures);
                     return;
                 }
 
@@ -255,7 +251,7 @@ namespace PwdMailerService
                     }
                     else
                     {
-                        SetSendModeStatus(strTransactionId, objResponse.ResponseMessage, -2, -2, -2);
+                        SetSendModeStatus(strTransactionId, objResponse.ResponseMessage, (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures);
                     }
 
                 }
@@ -280,13 +276,13 @@ namespace PwdMailerService
 
                     
                     // SMS, email and print run only when the stored procedure saved the PTN.
-                    bool bPTNollbackFlag = false;
+                    bool bPTNSaved = false;
                     Database db = DatabaseFactory.CreateDatabase(objUser.UserInfo.WEBADMINConString, true);
                     // The stored procedure's scalar result is unboxed straight to bool. A null or
                     // non-bool result throws, and the outer catch only logs it.
                     if ((bool)db.ExecuteScalar("stp_WASetPtnAndUpdateStatus", objUser.UserId, objUser.GroupId, pwd, System.Convert.ToInt32(strTransactionId)))
                     {
-                        bPTNollbackFlag = true;
+                        bPTNSaved = true;
 
                         if (ConfigManager.USER_DATA_IN_REDIS_FLAG == "ON")
                         {
@@ -295,7 +291,7 @@ namespace PwdMailerService
                     }
                     else
                     {
-                        SetSendModeStatus(strTransactionId, "Not an odin User. PTN generation failed", -2, -2, -2);
+                        SetSendModeStatus(strTransactionId, "Not an odin User. PTN generation failed", (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures);
                         return;
                     }
 
@@ -363,7 +359,7 @@ namespace PwdMailerService
                     {
                         // A first attempt sends email for mode 0 or RetryFile. Other non-negative
                         // values skip email without writing any status.
-                        if (Convert.ToInt32(strEmailMode) == 0 || Convert.ToInt32(strEmailMode) == (int)Password_Modes.RetryFile)
+                        if (Convert.ToInt32(strEmailMode) == (int)Password_Modes.File || Convert.ToInt32(strEmailMode) == (int)Password_Modes.RetryFile)
                         {
                             bool bIsHtml = false;
                             string passwordTemplateFilePath = string.Empty;
@@ -372,7 +368,7 @@ namespace PwdMailerService
                             {
                                 // Operation 7, or the reuse flag 'S', selects the "send" template
                                 // and subject. Everything else uses the "reset" versions.
-                                if (iOperationId == 7 || chrCreatePTN == 'S')
+                                if (iOperationId == (int)OperationId.SendPTN || chrCreatePTN == 'S')
                                 {
                                     objPTNTemplateFilePath = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + _strPTNTemplateFolder + _strPathSeparator + _strEmailTemplateFolder + _strPathSeparator + _strSendPTNEmailPDFTemplateFile;
                                 }
@@ -392,7 +388,7 @@ namespace PwdMailerService
                             else
                             {
                                 bIsHtml = true;
-                                if (iOperationId == 7)
+                                if (iOperationId == (int)OperationId.SendPTN)
                                 {
                                     objPTNTemplateFilePath = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + _strPTNTemplateFolder + _strPathSeparator + _strEmailTemplateFolder + _strPathSeparator + _strSendPTNEmailHTMLTemplateFile;
                                 }
@@ -446,7 +442,7 @@ namespace PwdMailerService
                                 {
                                     mailBodyTemp = CreateMailBody(0, bIsHtml, objPTNTemplateFilePath);
                                 }
-                                if (iOperationId == 7 || chrCreatePTN == 'S')
+                                if (iOperationId == (int)OperationId.SendPTN || chrCreatePTN == 'S')
                                 {
                                     SendMailToUser(GenericConfigManager.SMTP_RESETPASSMAIL_FROM, toAddress, ccAddress, GenericConfigManager.SMTP_SEND_PTNSUB, mailBodyTemp, fileAttachmentPath, true, strTransactionId);
                                 }
@@ -479,7 +475,7 @@ namespace PwdMailerService
                     #endregion
 
                     #region Print
-                    if (bPTNollbackFlag == true)
+                    if (bPTNSaved == true)
                     {
                         if (Convert.ToInt32(strPrintMode) != -1)
                         {
@@ -590,7 +586,6 @@ namespace PwdMailerService
             {
                 string strLogPara = string.Empty;
                 string objPTNTemplateFilePath = string.Empty;
-                string objPwdTemplateFile = string.Empty;
                 string objHtmlFilePath = string.Empty;
                 string tagMapFilePath = string.Empty;
                 string passwordTemplateFilePath = string.Empty;
@@ -599,13 +594,13 @@ namespace PwdMailerService
                 #region Email
                 // Retry has only the email channel. The PTN is not regenerated, so objUser.PTN
                 // must already hold the plain value.
-                if (Convert.ToInt32(strEmailMode) == 0 || Convert.ToInt32(strEmailMode) == (int)Password_Modes.RetryFile)
+                if (Convert.ToInt32(strEmailMode) == (int)Password_Modes.File || Convert.ToInt32(strEmailMode) == (int)Password_Modes.RetryFile)
                 {
                     bool bIsHtml = false;
                     strClientLogoPath = _strCurrBasePath + _strPathSeparator + _strAttachmentFolder + _strPathSeparator + "clientlogo.gif";
                     if (ConfigManager.IS_PASSWORD_PDF == "ON")
                     {
-                        if (iOperationId == 7 || chrCreatePTN == 'S')
+                        if (iOperationId == (int)OperationId.SendPTN || chrCreatePTN == 'S')
                         {
                             objPTNTemplateFilePath = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + _strPTNTemplateFolder + _strPathSeparator + _strEmailTemplateFolder + _strPathSeparator + _strSendPTNEmailPDFTemplateFile;
                         }
@@ -622,7 +617,7 @@ namespace PwdMailerService
                     else
                     {
                         bIsHtml = true;
-                        if (iOperationId == 7)
+                        if (iOperationId == (int)OperationId.SendPTN)
                         {
                             objPTNTemplateFilePath = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + _strPTNTemplateFolder + _strPathSeparator + _strEmailTemplateFolder + _strPathSeparator + _strSendPTNEmailHTMLTemplateFile;
                         }
@@ -664,7 +659,7 @@ namespace PwdMailerService
                         {
                             mailBodyTemp = CreateMailBody(0, bIsHtml, objPTNTemplateFilePath);
                         }
-                        if (iOperationId == 7 || chrCreatePTN == 'S')
+                        if (iOperationId == (int)OperationId.SendPTN || chrCreatePTN == 'S')
                         {
                             SendMailToUser(GenericConfigManager.SMTP_RESETPASSMAIL_FROM, toAddress, ccAddress, GenericConfigManager.SMTP_SEND_PTNSUB, mailBodyTemp, fileAttachmentPath, true, strTransactionId);
                         }
@@ -736,7 +731,7 @@ namespace PwdMailerService
                 pwd = GenericMethods.EncryptPassword(pwd);
 
                 bool bIsOdinUserUpdated = false;
-                bool bIsOdinUnlocked = false;
+                bool bIsOdinPwdReset = false;
                 bool isUserUpdated = false;
                 Database db = DatabaseFactory.CreateDatabase(objUser.UserInfo.WEBADMINConString, true);
 
@@ -768,7 +763,7 @@ namespace PwdMailerService
 
                     if (objResponse.ResponseStatus == false)
                     {
-                        SetSendModeStatus(strTransactionId, objResponse.ResponseMessage, -2, -2, -2);
+                        SetSendModeStatus(strTransactionId, objResponse.ResponseMessage, (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures);
                     }
                     else
                     {
@@ -797,9 +792,9 @@ namespace PwdMailerService
                         // was handed off.
                         if (!GenericConfigManager.MANAGER_VERSION_10XPLUS_SSO_LIST.ContainsKey(objUser.ManagerVersion))
                         {
-                            if (GenericMethods.WritePasswordToOdinManager(objUser.UserId, objUser.ODINGroupId, objUser.Password, objUser.ManagerIP, strTransactionId, iOperationId, 26002, false, objUser.ManagerVersion))
+                            if (GenericMethods.WritePasswordToOdinManager(objUser.UserId, objUser.ODINGroupId, objUser.Password, objUser.ManagerIP, strTransactionId, iOperationId, (int)OdinMsgCode.UPDUSRPASSWD_REQ, false, objUser.ManagerVersion))
                             {
-                                bIsOdinUnlocked = true;
+                                bIsOdinPwdReset = true;
                             }
                             else
                             {
@@ -809,13 +804,13 @@ namespace PwdMailerService
                                 logwriter.WriteLog("MailerService", "MailerService", "ResetUserPwdAndNotify", "Retry operation will be performed.", EventType.Information);
                             }
 
-                            if (bIsOdinUnlocked == true)
+                            if (bIsOdinPwdReset == true)
                             {
                                 bIsOdinUserUpdated = (bool)db.ExecuteScalar("stp_WAResetPwdAndUpdateStatusForPM", new object[] { objUser.UserId, objUser.GroupId, pwd, objUser.EnteredBy, System.Convert.ToInt32(strTransactionId), 0, string.Empty, iResetPasswordFlag });
                             }
                             // Notifications go out only when both the manager write and the
                             // database update succeeded.
-                            if ((bIsOdinUnlocked == true && bIsOdinUserUpdated == true))
+                            if ((bIsOdinPwdReset == true && bIsOdinUserUpdated == true))
                             {
                                 isUserUpdated = true;
                             }
@@ -863,7 +858,6 @@ namespace PwdMailerService
             {
                 string strLogPara = string.Empty;
                 string objPTNTemplateFilePath = string.Empty;
-                string objPwdTemplateFile = string.Empty;
                 string objHtmlFilePath = string.Empty;
                 string tagMapFilePath = string.Empty;
                 string strClientLogoPath = string.Empty;
@@ -899,9 +893,7 @@ namespace PwdMailerService
                                 }
                                 if (WriteSMStoQueue(strTransactionId, objUser.UserId, objUser.GroupId, objUser.FirstName, objUser.LastName, sEmailId, sMobile, message))
                                 {
-                                    // These are raw status numbers. Elsewhere the same meaning is
-                                    // written through the enums.
-                                    SetSendModeStatus(strTransactionId, "Sms sent successfully", 0, 1, 0);
+                                    SetSendModeStatus(strTransactionId, "Sms sent successfully", (int)Print_Mode_Status.NotRequired, (int)Mail_Sms_Mode_Status.Success, (int)Mail_Sms_Mode_Status.NotRequired);
                                 }
                             }
                         }
@@ -924,7 +916,7 @@ namespace PwdMailerService
                 #region Email
                 if (Convert.ToInt32(strEmailMode) != -1)
                 {
-                    if (Convert.ToInt32(strEmailMode) == 0 || Convert.ToInt32(strEmailMode) == (int)Password_Modes.RetryFile)
+                    if (Convert.ToInt32(strEmailMode) == (int)Password_Modes.File || Convert.ToInt32(strEmailMode) == (int)Password_Modes.RetryFile)
                     {
                         strClientLogoPath = _strCurrBasePath + _strPathSeparator + _strAttachmentFolder + _strPathSeparator + "clientlogo.gif";
                         strClientFooterPath = _strCurrBasePath + _strPathSeparator + _strAttachmentFolder + _strPathSeparator + "clientfooter.gif";
@@ -1108,7 +1100,6 @@ namespace PwdMailerService
             {
                 string strLogPara = string.Empty;
                 string objPTNTemplateFilePath = string.Empty;
-                string objPwdTemplateFile = string.Empty;
                 string objHtmlFilePath = string.Empty;
                 string tagMapFilePath = string.Empty;
                 string strClientLogoPath = string.Empty;
@@ -1220,7 +1211,7 @@ namespace PwdMailerService
 
                 if (bIsOdinUserUpdated == true)
                 {
-                    NotifyResetUserPwd(strTransactionId, strUserId, iPrintMode.ToString(), iSmsMode.ToString(), iEmailMode.ToString(), Convert.ToInt32(iOperationId), bImmediatePrint);
+                    NotifyResetUserPwd(strTransactionId, strUserId, iPrintMode.ToString(), iSmsMode.ToString(), iEmailMode.ToString(), iOperationId, bImmediatePrint);
                 }
             }
             catch (Exception exc)
@@ -1248,7 +1239,6 @@ namespace PwdMailerService
                 string mailBody = string.Empty;
 
 
-                string mailTemplate = string.Empty;
 
                 StreamReader tempTemplateStreamReader = new StreamReader(strCurrTemplateFilePath);
                 mailBody = tempTemplateStreamReader.ReadToEnd();
@@ -1297,10 +1287,8 @@ namespace PwdMailerService
                 if (bSendThroughSMS) strSmsMode = Convert.ToString((int)Password_Modes.File);
                 string strLogPara = string.Empty;
                 string objPTNTemplateFilePath = string.Empty;
-                string objPwdTemplateFile = string.Empty;
                 string objHtmlFilePath = string.Empty;
                 string tagMapFilePath = string.Empty;
-                string passwordTemplateFilePath = string.Empty;
                 string strClientLogoPath = string.Empty;
                 string strClientFooterPath = string.Empty;
                 string strEMailID = string.Empty;
@@ -1409,15 +1397,13 @@ namespace PwdMailerService
                                     bIsHtml = true;
                                 }
 
-                                string strMailBodyTemp = string.Empty;
+                                string passwordTemplateFilePath = string.Empty;
                                 if (bIsHtml == false)
                                 {
                                     objPTNTemplateFilePath = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + _strPwdTemplateFolder + _strPathSeparator + _strEmailTemplateFolder + _strPathSeparator + _strSendPwdEmailPDFTemplateFile;
                                     tagMapFilePath = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + _strPwdTemplateFolder + _strPathSeparator + _strEmailTemplateFolder + _strPathSeparator + _strEmailTagMapFile;
                                     objHtmlFilePath = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + "Password_" + strTransactionId + ".pdf";
-                                    // strMailBodyTemp holds a file path here, not a body.
-                                    // CreateMailBody reads it below.
-                                    strMailBodyTemp = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + _strPwdTemplateFolder + _strPathSeparator + _strEmailTemplateFolder + _strPathSeparator + _strEmailTemplateFile;
+                                    passwordTemplateFilePath = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + _strPwdTemplateFolder + _strPathSeparator + _strEmailTemplateFolder + _strPathSeparator + _strEmailTemplateFile;
                                     lock (lockObj)
                                         GeneratePasswordPdf(objHtmlFilePath, objPTNTemplateFilePath, tagMapFilePath, "New Password", GenericConfigManager.SMTP_SEND_PASSSUB, "Password Mailer", "Sample Vendor Inc.", objUser.PdfPwd, strTransactionId);
                                 }
@@ -1451,7 +1437,7 @@ namespace PwdMailerService
                                 string mailBodyTemp = string.Empty;
                                 if (bIsHtml == false)
                                 {
-                                    mailBodyTemp = CreateMailBody(0, false, strMailBodyTemp);
+                                    mailBodyTemp = CreateMailBody(0, false, passwordTemplateFilePath);
                                 }
                                 else
                                 {
@@ -1584,10 +1570,8 @@ namespace PwdMailerService
             {
                 string strLogPara = string.Empty;
                 string objPTNTemplateFilePath = string.Empty;
-                string objPwdTemplateFile = string.Empty;
                 string objHtmlFilePath = string.Empty;
                 string tagMapFilePath = string.Empty;
-                string passwordTemplateFilePath = string.Empty;
                 string strClientLogoPath = string.Empty;
                 string strClientFooterPath = string.Empty;
                 string strEMailID = string.Empty;
@@ -1619,13 +1603,13 @@ namespace PwdMailerService
                             bIsHtml = true;
                         }
 
-                        string strMailBodyTemp = string.Empty;
+                        string passwordTemplateFilePath = string.Empty;
                         if (bIsHtml == false)
                         {
                             objPTNTemplateFilePath = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + _strPwdTemplateFolder + _strPathSeparator + _strEmailTemplateFolder + _strPathSeparator + _strSendPwdEmailPDFTemplateFile;
                             tagMapFilePath = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + _strPwdTemplateFolder + _strPathSeparator + _strEmailTemplateFolder + _strPathSeparator + _strEmailTagMapFile;
                             objHtmlFilePath = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + "Password_" + strTransactionId + ".pdf";
-                            strMailBodyTemp = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + _strPwdTemplateFolder + _strPathSeparator + _strEmailTemplateFolder + _strPathSeparator + _strEmailTemplateFile;
+                            passwordTemplateFilePath = _strCurrBasePath + _strPathSeparator + _strTemplatesFolder + _strPathSeparator + _strPwdTemplateFolder + _strPathSeparator + _strEmailTemplateFolder + _strPathSeparator + _strEmailTemplateFile;
                             lock (lockObj)
                                 GeneratePasswordPdf(objHtmlFilePath, objPTNTemplateFilePath, tagMapFilePath, "New Password", GenericConfigManager.SMTP_SEND_PASSSUB, "Password Mailer", "Sample Vendor Inc.", objUser.PdfPwd, strTransactionId);
                         }
@@ -1659,7 +1643,7 @@ namespace PwdMailerService
                         string mailBodyTemp = string.Empty;
                         if (bIsHtml == false)
                         {
-                            mailBodyTemp = CreateMailBody(0, false, strMailBodyTemp);
+                            mailBodyTemp = CreateMailBody(0, false, passwordTemplateFilePath);
                         }
                         else
                         {
@@ -1797,7 +1781,7 @@ namespace PwdMailerService
                 smtpClient.Port = GenericConfigManager.SMTP_SERVER_PORT;
                 // SSL is turned off only when the setting reads "false" in any letter case. Any
                 // other value turns it on.
-                if (GenericConfigManager.SMTP_SSL_FLAG.ToLower() == "false".ToLower())
+                if (GenericConfigManager.SMTP_SSL_FLAG.ToLower() == "false")
                 {
                     smtpClient.EnableSsl = false;
                 }
@@ -2072,7 +2056,7 @@ namespace PwdMailerService
         /// <param name="strCreator"></param>
         public void GeneratePasswordPdf(string strDestFilePath, string strTemplateFilePath, string strTagMapFilePath, string strTitle, string strSubject, string strAuthor, string strCreator, string strPdfKey, string strTransaction)
         {
-            bool isError = true;
+            bool bSignOrProtect = true;
             // The setting must hold four '|'-separated numbers. They are passed in order as the
             // left, right, top and bottom margins of Document. Fewer parts throw
             // IndexOutOfRangeException before the try block.
@@ -2114,7 +2098,7 @@ namespace PwdMailerService
                 }
 
                 // When the configured font is missing from the tag map, no content is written and
-                // isError is cleared. The signing step is then skipped.
+                // bSignOrProtect is cleared. The signing step is then skipped.
                 if (fontFound) //After finding a particular font and register it
                 {
                     xnodeList = xmlDoc.GetElementsByTagName("fontstyles")[0].ChildNodes;
@@ -2218,12 +2202,12 @@ namespace PwdMailerService
                     document.AddCreator(strCreator);
                     document.Open();
 
-                    bool b = true;
+                    bool bMoreNodes = true;
                     // The template must begin with an XML declaration. Its next sibling is the
                     // root element, and the root's children are rendered in order.
                     xNode = xmlDoc.FirstChild.NextSibling.FirstChild;
 
-                    while (b)
+                    while (bMoreNodes)
                     {
                         sNodeName = xNode.Name;
 
@@ -2359,7 +2343,7 @@ namespace PwdMailerService
                         document.Add(p);
                         if (xNode.NextSibling == null)
                         {
-                            b = false;
+                            bMoreNodes = false;
                         }
                         else
                         {
@@ -2370,9 +2354,8 @@ namespace PwdMailerService
                 }
                 else
                 {
-                    // isError being true means the PDF was built and should go on to signing or
-                    // protection. A missing font turns that step off.
-                    isError = false;
+                    // A missing font turns the signing or protection step off.
+                    bSignOrProtect = false;
                     ErrorLog.WriteLog("ServiceMethods.cs", "GeneratePasswordPdf - else: ", "The font '" + registeredFont + "' is not among the predefined fonts in Template Xml file\nUse one of the fonts listed in the Template Xml file\nTo use the font '" + registeredFont + "', please define it in the Template Xml file");
                 }
             }
@@ -2389,7 +2372,7 @@ namespace PwdMailerService
             {
                 document.Close();
                 document = null;
-                if (isError)
+                if (bSignOrProtect)
                 {
                     SignNOrProtectPDF(strDestFilePath, strPdfKey);
                 }
@@ -2416,7 +2399,6 @@ namespace PwdMailerService
             string dest = strDestFilePath.Substring(0, strDestFilePath.LastIndexOf(".pdf")) + "_DigitallySigned.pdf";
             try
             {
-                reader = null;
                 reader = new iTextSharpWeb.text.pdf.PdfReader(src);
                 fs = new FileStream(dest, FileMode.Create);
                 if (ConfigManager.PDF_DIGITALLY_SIGNED == "ON")
@@ -2624,11 +2606,11 @@ namespace PwdMailerService
             try
             {
                 Database db = DatabaseFactory.CreateDatabase(objUser.UserInfo.WEBADMINConString, true);
-                byte[] strPassword = null;
+                byte[] bPassword = null;
                 try
                 {
                     // A failed fetch records its own error on the transaction and ends here.
-                    strPassword = (byte[])db.ExecuteScalar("stp_WAGetMigratedOdinUserPwd", new object[] { Convert.ToInt32(strUserId), strTransactionId });
+                    bPassword = (byte[])db.ExecuteScalar("stp_WAGetMigratedOdinUserPwd", new object[] { Convert.ToInt32(strUserId), strTransactionId });
                 }
                 catch (Exception e)
                 {
@@ -2642,9 +2624,9 @@ namespace PwdMailerService
 
                 int iResetPasswordFlag = iPrintMode + iSmsMode + iEmailMode;
 
-                if (strPassword.Length != 0)
+                if (bPassword.Length != 0)
                 {
-                    string uncompressedPwd = GetUncompressedPassword(strTransactionId, strPassword);
+                    string uncompressedPwd = GetUncompressedPassword(strTransactionId, bPassword);
                     uncompressedPwd = GenericMethods.EncryptPassword(uncompressedPwd);
                     bool isUpdated = (bool)db.ExecuteScalar("stp_WAResetPwdAndUpdateStatusForPM", new object[] { objUser.UserId, objUser.GroupId, uncompressedPwd, objUser.EnteredBy, Convert.ToInt32(strTransactionId), 0, string.Empty, iResetPasswordFlag });
                 }
@@ -2667,10 +2649,10 @@ namespace PwdMailerService
             try
             {
                 Database db = DatabaseFactory.CreateDatabase(objUser.UserInfo.WEBADMINConString, true);
-                byte[] intPassword = null;
+                byte[] bPassword = null;
                 try
                 {
-                    intPassword = (byte[])db.ExecuteScalar("stp_WAGetMigratedOdinUserPwd", new object[] { Convert.ToInt32(strUserId), strTransactionId });
+                    bPassword = (byte[])db.ExecuteScalar("stp_WAGetMigratedOdinUserPwd", new object[] { Convert.ToInt32(strUserId), strTransactionId });
                 }
                 catch (Exception e)
                 {
@@ -2679,9 +2661,9 @@ namespace PwdMailerService
 
                 // A null or empty value from the store is recorded as a transaction error, and an
                 // empty password is returned.
-                if (intPassword != null && intPassword.Length != 0)
+                if (bPassword != null && bPassword.Length != 0)
                 {
-                    strPassword = GetUncompressedPassword(strTransactionId, intPassword);
+                    strPassword = GetUncompressedPassword(strTransactionId, bPassword);
                 }
                 else
                 {
@@ -2730,8 +2712,6 @@ namespace PwdMailerService
             string strPassword = "";
             try
             {
-                byte[] compressedPwd;
-                compressedPwd = bPassword;
                 byte[] uncompressedPwd;
                 try
                 {
@@ -2747,7 +2727,7 @@ namespace PwdMailerService
 
                 ClsXceedZip MyClsXceedZip;
                 MyClsXceedZip = new ClsXceedZip();
-                uncompressedPwd = MyClsXceedZip.UnCompressDataForMailerService(compressedPwd);
+                uncompressedPwd = MyClsXceedZip.UnCompressDataForMailerService(bPassword);
                 strPassword = Encoding.ASCII.GetString(uncompressedPwd);
             }
             catch (Exception e)
@@ -2980,7 +2960,7 @@ namespace PwdMailerService
 
                     if (objResponse.ResponseStatus == false)
                     {
-                        SetSendModeStatus(strTransactionId, objResponse.ResponseMessage, -2, -2, -2);
+                        SetSendModeStatus(strTransactionId, objResponse.ResponseMessage, (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures);
                     }
                     else
                     {
@@ -3000,14 +2980,13 @@ namespace PwdMailerService
                 {
                     if (!GenericConfigManager.MANAGER_VERSION_10XPLUS_SSO_LIST.ContainsKey(objUser.ManagerVersion))
                     {
-                        if (GenericMethods.WritePasswordToOdinManager(objUser.UserId, objUser.ODINGroupId, objUser.Password, objUser.ManagerIP, strTransactionId, iOperationId, 26002, true, objUser.ManagerVersion))
+                        if (GenericMethods.WritePasswordToOdinManager(objUser.UserId, objUser.ODINGroupId, objUser.Password, objUser.ManagerIP, strTransactionId, iOperationId, (int)OdinMsgCode.UPDUSRPASSWD_REQ, true, objUser.ManagerVersion))
                         {
                             bIsOdinUnlock = true;
                         }
                         else
                         {
-                            // These are raw status numbers: print and SMS 0, email 4.
-                            SetSendModeStatus(strTransactionId, "Failed to reset password in Odin Manager. Performing retry operation.", 0, 0, 4);
+                            SetSendModeStatus(strTransactionId, "Failed to reset password in Odin Manager. Performing retry operation.", (int)Print_Mode_Status.NotRequired, (int)Mail_Sms_Mode_Status.NotRequired, (int)Mail_Sms_Mode_Status.Retry);
                             logwriter.WriteLog("MailerService", "MailerService", "UnlockUser", "Retry operation will be performed.", EventType.Information);
                         }
 
@@ -3058,7 +3037,7 @@ namespace PwdMailerService
                 }
                 else
                 {
-                    SetSendModeStatus(strTransactionId, "Failed to reset password in Odin Manager", -2, -2, -2);
+                    SetSendModeStatus(strTransactionId, "Failed to reset password in Odin Manager", (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures, (int)OdinStatus.ForFailures);
                 }
             }
             catch (Exception exc)
@@ -3158,13 +3137,7 @@ namespace PwdMailerService
             {
                 string strLogPara = string.Empty;
                 string objPTNTemplateFilePath = string.Empty;
-                string objPwdTemplateFile = string.Empty;
                 string objHtmlFilePath = string.Empty;
-                string tagMapFilePath = string.Empty;
-                string strClientLogoPath = string.Empty;
-                string strClientFooterPath = string.Empty;
-                string strEMailID = string.Empty;
-                string strMobileNo = string.Empty;
                 #region Print
                 // The print-only flows write through the ...Print procedures, so they record
                 // status separately from the mail and SMS flows.
@@ -3253,13 +3226,7 @@ namespace PwdMailerService
             {
                 string strLogPara = string.Empty;
                 string objPTNTemplateFilePath = string.Empty;
-                string objPwdTemplateFile = string.Empty;
                 string objHtmlFilePath = string.Empty;
-                string tagMapFilePath = string.Empty;
-                string strClientLogoPath = string.Empty;
-                string strClientFooterPath = string.Empty;
-                string strEMailID = string.Empty;
-                string strMobileNo = string.Empty;
 
                 #region Print
                 if (Convert.ToInt32(strPrintMode) != -1)
@@ -3352,11 +3319,7 @@ namespace PwdMailerService
             {
                 string strLogPara = string.Empty;
                 string objPTNTemplateFilePath = string.Empty;
-                string objPwdTemplateFile = string.Empty;
                 string objHtmlFilePath = string.Empty;
-                string tagMapFilePath = string.Empty;
-                string strClientLogoPath = string.Empty;
-                string strClientFooterPath = string.Empty;
                 #region Print
                 if (Convert.ToInt32(strPrintMode) != -1)
                 {
@@ -3517,7 +3480,7 @@ namespace PwdMailerService
                 if (objUser.OdinUser == true)
                 {
                     // A failed lock request is only logged. No transaction status is written here.
-                    if (!GenericMethods.WriteLockUserReqToOdinManager(objUser.UserId, objUser.ODINGroupId, objUser.Password, objUser.ManagerIP, strTransactionId, iOperationId, 26002, true, objUser.ManagerVersion))
+                    if (!GenericMethods.WriteLockUserReqToOdinManager(objUser.UserId, objUser.ODINGroupId, objUser.Password, objUser.ManagerIP, strTransactionId, iOperationId, (int)OdinMsgCode.UPDUSRPASSWD_REQ, true, objUser.ManagerVersion))
                     {
                         logwriter.WriteLog("MailerService", "MailerService", "LockUser", "Retry operation will be performed.", EventType.Information);
                     }
